@@ -471,13 +471,15 @@ public class MainForm : Form
 
     /// <summary>
     /// This forces a window handle to exist without ever showing the form. Invoke and
-    /// InvokeRequired need that handle to marshal calls from background threads.
+    /// InvokeRequired need that handle to marshal calls from background threads. A form that is
+    /// never shown never raises Load, so OnLoad is called here once.
     /// </summary>
     protected override void SetVisibleCore(bool value)
     {
         if (!IsHandleCreated)
         {
             CreateHandle();
+            OnLoad(EventArgs.Empty);
             // Application.Run's first attempt to show the form is turned into hidden, so it never
             // flashes on screen.
             value = false;

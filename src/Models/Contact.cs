@@ -46,6 +46,15 @@ public class Contact
     }
 
     /// <summary>
+    /// Vero se il numero lavoro, cellulare o casa coincide con phone, confrontati normalizzati.
+    /// </summary>
+    public bool HasPhone(string phone)
+    {
+        var number = NormalizePhone(phone);
+        return number != "" && new[] { PhoneBusiness, PhoneMobile, PhoneHome }.Any(p => NormalizePhone(p) == number);
+    }
+
+    /// <summary>
     /// Normalizza una stringa telefonica: rimuove tutto tranne + e cifre
     /// </summary>
     public static string NormalizePhone(string phone)
