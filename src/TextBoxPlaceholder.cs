@@ -5,7 +5,7 @@ namespace Egw3cxApp;
 /// </summary>
 internal static class TextBoxPlaceholder
 {
-    private static readonly ToolTip _hints = new();
+    private static readonly ToolTip _hints = new() { ShowAlways = true };
 
     extension(TextBox box)
     {
