@@ -41,6 +41,7 @@ public class MainForm : Form
         _trayMenu.Items.Add(_syncStatusItem);
         _trayMenu.Items.Add(new ToolStripSeparator());
         _trayMenu.Items.Add(new ToolStripMenuItem("Sincronizza ora", null, async (s, e) => await SyncNowAsync()));
+        _trayMenu.Items.Add(new ToolStripMenuItem("Resetta stato sync", null, (s, e) => _syncService?.ResetState()));
         _trayMenu.Items.Add(new ToolStripMenuItem("Impostazioni...", null, OpenSettings));
         _trayMenu.Items.Add(new ToolStripSeparator());
         _trayMenu.Items.Add(new ToolStripMenuItem("Esci", null, (s, e) => ExitApp()));
@@ -94,6 +95,8 @@ public class MainForm : Form
 
         try
         {
+            // Set first: a quick login can report the connection before StartServices returns.
+            UpdateStatus("Connessione in corso...", Color.Orange);
             _egwClient = new EgwApiClient(_settings);
             _threecxClient = new ThreeCxApiClient(_settings);
 
@@ -108,8 +111,6 @@ public class MainForm : Form
             _syncService = new ContactSyncService(_egwClient, _threecxClient, _settings);
             _syncService.SyncCompleted += OnSyncCompleted;
             _syncService.Start();
-
-            UpdateStatus("Connessione in corso...", Color.Orange);
         }
         catch (Exception ex)
         {
@@ -342,6 +343,7 @@ public class MainForm : Form
 
     private void ShowCallNotification(CallEvent call, Contact? contact)
     {
+        if (!_settings.ShowNotification) return;
         if (InvokeRequired)
         {
             Invoke(() => ShowCallNotification(call, contact));
@@ -372,10 +374,13 @@ public class MainForm : Form
         try
         {
             // UseShellExecute lets the shell open the URL in the default browser. Failures are
-            // only logged.
+            // only logged. Mono's shell never reaches xdg-open for a URL, so off Windows it is
+            // named directly.
+            var unix = Environment.OSVersion.Platform == PlatformID.Unix;
             Process.Start(new ProcessStartInfo
             {
-                FileName = url,
+                FileName = unix ? "xdg-open" : url,
+                Arguments = unix ? "\"" + url + "\"" : "",
                 UseShellExecute = true
             });
         }

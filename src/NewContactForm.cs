@@ -105,7 +105,6 @@ public class NewContactForm : Form
             Text = "Salva contatto",
             Location = new Point(210, y),
             Size = new Size(120, 32),
-            DialogResult = DialogResult.OK,
             BackColor = Color.FromArgb(0, 120, 212),
             ForeColor = Color.White,
             FlatStyle = FlatStyle.Flat
@@ -133,8 +132,10 @@ public class NewContactForm : Form
         {
             MessageBox.Show("Inserire almeno il nome o il cognome.", "Dati mancanti",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            // Resetting DialogResult cancels the close that the button's OK result would otherwise
-            // cause. This also applies when the save is triggered with Enter through AcceptButton.
+            // The button carries no DialogResult, so the form stays open: OK is set below only on a
+            // valid save, because Mono closes a modal form as soon as its DialogResult is set, even
+            // when a handler resets it. This also applies when the save is triggered with Enter
+            // through AcceptButton.
             DialogResult = DialogResult.None;
             return;
         }
@@ -154,13 +155,16 @@ public class NewContactForm : Form
             City = txtCity.Text.Trim(),
             Notes = txtNotes.Text.Trim()
         };
+        DialogResult = DialogResult.OK;
     }
 
     /// <summary>
-    /// Unless sameLine is set, y advances by 20 so the next text box goes under this label.
+    /// Unless sameLine is set, y advances by 20 so the next text box goes under this label. With
+    /// sameLine, y goes back to the row of the text box beside it.
     /// </summary>
     private void AddLabel(string text, int x, ref int y, bool sameLine = false)
     {
+        if (sameLine) y -= 30;
         var label = new Label
         {
             Text = text,

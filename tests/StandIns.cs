@@ -18,14 +18,14 @@ public sealed class StandIns : IDisposable
     public const string Password = "segreta";
     public const string Extension = "100";
 
-    public readonly EgwStub Egw;
+    private readonly EgwStub _egw;
     public readonly ThreeCxStub ThreeCx;
     private readonly int _egwPort = FreePort();
     private readonly int _threeCxPort = FreePort();
 
     public StandIns()
     {
-        Egw = new EgwStub(User, Password, _egwPort);
+        _egw = new EgwStub(User, Password, _egwPort);
         ThreeCx = new ThreeCxStub(User, Password, _threeCxPort);
         var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Egw3cxApp");
         foreach (var file in new[] { "settings.json", "sync_state.json", "browser.log" })
@@ -52,23 +52,38 @@ public sealed class StandIns : IDisposable
         return File.Exists(log) ? File.ReadAllLines(log) : Array.Empty<string>();
     }
 
-    public static T WaitFor<T>(Func<T?> probe, int seconds = 20) where T : class
+    public static void WaitUntil(Func<bool> condition, int seconds = 20)
     {
         var until = DateTime.Now.AddSeconds(seconds);
         while (DateTime.Now < until)
         {
             try
             {
-                if (probe() is { } found) return found;
+                if (condition()) return;
             }
-            catch (InvalidOperationException) { } // a form collection changed while read
+            catch (Exception) { } // not there yet: a form list changing, a file being written
             Thread.Sleep(100);
         }
         throw new TimeoutException("Condizione non raggiunta in " + seconds + " s");
     }
 
+    public static T WaitFor<T>(Func<T?> probe) where T : class
+    {
+        T? found = null;
+        WaitUntil(() => (found = probe()) != null);
+        return found!;
+    }
+
     public static T OpenForm<T>() where T : Form =>
         WaitFor(() => Application.OpenForms.Cast<Form>().OfType<T>().FirstOrDefault(f => f.Visible));
+
+    /// <summary>Clicks the middle of a control with the X mouse, as a user does (xdotool).</summary>
+    public static void Click(Control control)
+    {
+        var point = (System.Drawing.Point)control.Invoke(new Func<System.Drawing.Point>(() =>
+            control.PointToScreen(new System.Drawing.Point(control.Width / 2, control.Height / 2))));
+        System.Diagnostics.Process.Start("xdotool", $"mousemove {point.X} {point.Y} click 1")!.WaitForExit();
+    }
 
     private static int FreePort()
     {
@@ -81,14 +96,14 @@ public sealed class StandIns : IDisposable
 
     public void Dispose()
     {
-        Egw.Dispose();
+        _egw.Dispose();
         ThreeCx.Dispose();
     }
 }
 
 /// <summary>
-/// The one thread that runs every form of the tests, as the program has one UI thread: Mono's
-/// WindowsFormsSynchronizationContext posts to the thread that first made a control.
+/// The one thread that runs every form of the tests, as the program runs all its forms on one UI
+/// thread.
 /// </summary>
 public static class UiThread
 {
@@ -140,7 +155,7 @@ public sealed class RunningApp : IDisposable
         });
         created.Wait();
         Form = form!;
-        StandIns.WaitFor(() => Form.IsHandleCreated ? Form : null);
+        StandIns.WaitUntil(() => Form.IsHandleCreated);
     }
 
     public bool Ended => _run.IsCompleted;
@@ -156,7 +171,15 @@ public sealed class RunningApp : IDisposable
 
     public void Dispose()
     {
-        if (!Ended) ClickTray("Esci");
+        if (!Ended)
+        {
+            Form.Invoke(() =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    dialog.Close();
+            });
+            ClickTray("Esci");
+        }
         _run.Wait(10000);
     }
 }

@@ -1,3 +1,4 @@
+using System.Drawing;
 using Egw3cxApp.Config;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -18,7 +19,7 @@ public class StartTests
         var dialog = StandIns.OpenForm<SettingsForm>();
         dialog.Invoke(() => dialog.CancelButton!.PerformClick());
 
-        StandIns.WaitFor(() => dialog.Visible ? null : dialog);
+        StandIns.WaitUntil(() => !dialog.Visible);
         Assert.False(File.Exists(SettingsFile));
     }
 
@@ -28,13 +29,13 @@ public class StartTests
         using var stands = new StandIns();
         using var app = new RunningApp(stands.Settings());
 
-        StandIns.WaitFor(() => app.TrayText(0) == "Stato: Connesso a 3CX" ? app : null);
+        StandIns.WaitUntil(() => app.TrayText(0) == "Stato: Connesso a 3CX");
         app.Form.Invoke(() => app.Form.Close());
         Thread.Sleep(500);
         Assert.False(app.Ended);
 
         app.ClickTray("Esci");
-        StandIns.WaitFor(() => app.Ended ? app : null);
+        StandIns.WaitUntil(() => app.Ended);
     }
 
     [Fact]
@@ -51,9 +52,44 @@ public class StartTests
         var dialog = StandIns.OpenForm<SettingsForm>();
         dialog.Invoke(() => dialog.AcceptButton!.PerformClick());
 
-        StandIns.WaitFor(() => File.Exists(SettingsFile) ? SettingsFile : null);
+        StandIns.WaitUntil(() => File.Exists(SettingsFile));
         Assert.Equal(1440, (int)JObject.Parse(File.ReadAllText(SettingsFile))["SyncIntervalMinutes"]!);
         Assert.EndsWith("\" --minimized", (string)run.GetValue("Egw3cxApp")!);
+    }
+
+    [Fact]
+    public void TestConnectionIsGreenOnlyWithTheRightPasswordAndAReachableServer()
+    {
+        using var stands = new StandIns();
+        var unreachable = stands.Settings();
+        unreachable.EgwUrl = "http://127.0.0.1:1/egroupware";
+        unreachable.ThreeCxUrl = "http://127.0.0.1:1";
+
+        foreach (var button in new[] { "Testa Connessione EGW", "Testa Connessione 3CX" })
+        {
+            Assert.Equal(Color.Green, TestConnection(stands.Settings(), button));
+            Assert.Equal(Color.Red, TestConnection(stands.Settings("sbagliata"), button));
+            Assert.Equal(Color.Red, TestConnection(unreachable, button));
+        }
+    }
+
+    /// <summary>Clicks a test button of the settings dialog and gives the colour of its answer.</summary>
+    private static Color TestConnection(AppSettings settings, string button)
+    {
+        var shown = UiThread.Run(() =>
+        {
+            using var form = new SettingsForm(settings);
+            form.ShowDialog();
+        });
+        var dialog = StandIns.OpenForm<SettingsForm>();
+        var controls = dialog.Controls[0].Controls.Cast<Control>().ToList();
+        var status = controls.OfType<Label>().Last();
+        dialog.Invoke(() => ((Button)controls.Single(c => c.Text == button)).PerformClick());
+
+        StandIns.WaitUntil(() => status.ForeColor == Color.Green || status.ForeColor == Color.Red);
+        dialog.Invoke(() => dialog.Close());
+        shown.Wait();
+        return status.ForeColor;
     }
 
     [Fact]
