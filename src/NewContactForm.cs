@@ -132,10 +132,10 @@ public class NewContactForm : Form
         {
             MessageBox.Show("Inserire almeno il nome o il cognome.", "Dati mancanti",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            // The button carries no DialogResult, so the form stays open: OK is set below only on a
-            // valid save, because Mono closes a modal form as soon as its DialogResult is set, even
-            // when a handler resets it. This also applies when the save is triggered with Enter
-            // through AcceptButton.
+            // The button carries no DialogResult and OK is set below only on a valid save: under
+            // Mono a dialog whose button had already set OK closes once this message is dismissed,
+            // even after a reset to None. So the form stays open, also when the save is triggered
+            // with Enter through AcceptButton.
             DialogResult = DialogResult.None;
             return;
         }

@@ -144,7 +144,7 @@ public class EgwApiClient : IDisposable
     /// <summary>
     /// Legge una vCard: righe ripiegate, escape, N (o FN se N e' vuoto), TEL per tipo WORK/CELL/HOME.
     /// </summary>
-    internal static Contact ParseVCard(string card)
+    private static Contact ParseVCard(string card)
     {
         var contact = new Contact { Source = "EGW" };
         var fullName = "";
@@ -226,7 +226,7 @@ public class EgwApiClient : IDisposable
         return parts;
     }
 
-    internal static string BuildVCard(Contact contact, string uid)
+    private static string BuildVCard(Contact contact, string uid)
     {
         var sb = new StringBuilder();
         void Add(string property, params string[] values)
