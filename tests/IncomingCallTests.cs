@@ -11,6 +11,10 @@ public class IncomingCallTests
 {
     private static readonly Contact Rossi = new() { FirstName = "Mario", LastName = "Rossi", Company = "Rossi Srl", PhoneBusiness = "+39 02 1111" };
 
+    /// <summary>
+    /// Puts the contacts in the stand-ins, runs the program, places the call, answers what the
+    /// program shows, waits for done and gives both address books afterwards.
+    /// </summary>
     private static async Task<(List<Contact> egw, List<Contact> threeCx)> AfterCall(StandIns stands, AppSettings settings,
         string caller, Contact? inEgw, Contact? inThreeCx, Func<bool> done, Action? answer = null)
     {
@@ -29,8 +33,6 @@ public class IncomingCallTests
         return (await egw.GetAllContactsAsync(), await threeCx.GetAllContactsAsync());
     }
 
-    private static string PageOf(AppSettings settings, string id) => settings.GetEgwContactUrl(id);
-
     [Fact]
     public async Task CallerInBothOpensTheEgwPageAndImportsNothing()
     {
@@ -40,7 +42,7 @@ public class IncomingCallTests
         var (egw, threeCx) = await AfterCall(stands, settings, "Rossi (+39021111)", Rossi, Rossi, () => StandIns.OpenedUrls().Length > 0);
 
         Assert.Single(threeCx);
-        Assert.Equal(PageOf(settings, Assert.Single(egw).Id), Assert.Single(StandIns.OpenedUrls()));
+        Assert.Equal(settings.GetEgwContactUrl(Assert.Single(egw).Id), Assert.Single(StandIns.OpenedUrls()));
     }
 
     [Fact]
@@ -52,7 +54,7 @@ public class IncomingCallTests
         var (egw, threeCx) = await AfterCall(stands, settings, "Rossi (+39021111)", Rossi, null, () => StandIns.OpenedUrls().Length > 0);
 
         Assert.Equal("Mario Rossi", Assert.Single(threeCx).FullName);
-        Assert.Equal(PageOf(settings, Assert.Single(egw).Id), Assert.Single(StandIns.OpenedUrls()));
+        Assert.Equal(settings.GetEgwContactUrl(Assert.Single(egw).Id), Assert.Single(StandIns.OpenedUrls()));
     }
 
     [Fact]
@@ -66,7 +68,7 @@ public class IncomingCallTests
         Assert.Single(threeCx);
         var imported = Assert.Single(egw);
         Assert.Equal(("Mario Rossi", "Rossi Srl"), (imported.FullName, imported.Company));
-        Assert.Equal(PageOf(settings, imported.Id), Assert.Single(StandIns.OpenedUrls()));
+        Assert.Equal(settings.GetEgwContactUrl(imported.Id), Assert.Single(StandIns.OpenedUrls()));
     }
 
     [Fact]
@@ -86,7 +88,7 @@ public class IncomingCallTests
         var created = Assert.Single(egw);
         Assert.Equal(("Anna", "Maria Neri", "+39024444"), (created.FirstName, created.LastName, created.PhoneBusiness));
         Assert.Equal("Anna Maria Neri", Assert.Single(threeCx).FullName);
-        Assert.Equal(PageOf(settings, created.Id), Assert.Single(StandIns.OpenedUrls()));
+        Assert.Equal(settings.GetEgwContactUrl(created.Id), Assert.Single(StandIns.OpenedUrls()));
     }
 
     /// <summary>A balloon showing this text (Mono shows each balloon as a form).</summary>

@@ -27,7 +27,7 @@ public sealed class StandIns : IDisposable
     {
         _egw = new EgwStub(User, Password, _egwPort);
         ThreeCx = new ThreeCxStub(User, Password, _threeCxPort);
-        var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Egw3cxApp");
+        var dataDir = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Egw3cxApp")).FullName;
         foreach (var file in new[] { "settings.json", "sync_state.json", "browser.log" })
             File.Delete(Path.Combine(dataDir, file));
     }
