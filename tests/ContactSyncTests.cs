@@ -6,8 +6,7 @@ namespace Egw3cxApp.Tests;
 
 public class ContactSyncTests
 {
-    private static string StateFile =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Egw3cxApp", "sync_state.json");
+    private static string StateFile => StandIns.DataFile("sync_state.json");
 
     private static async Task Seed(EgwApiClient egw, ThreeCxApiClient threeCx)
     {

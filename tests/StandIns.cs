@@ -27,9 +27,9 @@ public sealed class StandIns : IDisposable
     {
         _egw = new EgwStub(User, Password, _egwPort);
         ThreeCx = new ThreeCxStub(User, Password, _threeCxPort);
-        var dataDir = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Egw3cxApp")).FullName;
+        Directory.CreateDirectory(DataFile(""));
         foreach (var file in new[] { "settings.json", "sync_state.json", "browser.log" })
-            File.Delete(Path.Combine(dataDir, file));
+            File.Delete(DataFile(file));
     }
 
     public AppSettings Settings(string password = Password) => new()
@@ -45,12 +45,13 @@ public sealed class StandIns : IDisposable
         StartWithWindows = false
     };
 
+    /// <summary>A file of the program's data folder, where settings, sync state and logs go.</summary>
+    public static string DataFile(string name) =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Egw3cxApp", name);
+
     /// <summary>The URLs that the browser stand-in (stubs/xdg-open) recorded.</summary>
-    public static string[] OpenedUrls()
-    {
-        var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Egw3cxApp", "browser.log");
-        return File.Exists(log) ? File.ReadAllLines(log) : Array.Empty<string>();
-    }
+    public static string[] OpenedUrls() =>
+        File.Exists(DataFile("browser.log")) ? File.ReadAllLines(DataFile("browser.log")) : Array.Empty<string>();
 
     public static void WaitUntil(Func<bool> condition, int seconds = 20)
     {

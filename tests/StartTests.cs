@@ -7,8 +7,7 @@ namespace Egw3cxApp.Tests;
 
 public class StartTests
 {
-    private static string SettingsFile =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Egw3cxApp", "settings.json");
+    private static string SettingsFile => StandIns.DataFile("settings.json");
 
     [Fact]
     public void FirstStartOpensTheSettingsDialogAndCancelWritesNothing()
