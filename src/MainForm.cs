@@ -298,9 +298,13 @@ public class MainForm : Form
                         Log.Information("Nuovo contatto salvato in 3CX con ID {Id}", tcId);
 
                     // Balloons must be shown on the UI thread, because this code runs on a pool
-                    // thread.
-                    Invoke(() => _trayIcon.ShowBalloonTip(3000, "Contatto creato",
-                        $"{contact.FullName} salvato in EGW e 3CX", ToolTipIcon.Info));
+                    // thread. A null id means that system refused the contact.
+                    if (egwId != null && tcId != null)
+                        Invoke(() => _trayIcon.ShowBalloonTip(3000, "Contatto creato",
+                            $"{contact.FullName} salvato in EGW e 3CX", ToolTipIcon.Info));
+                    else
+                        Invoke(() => _trayIcon.ShowBalloonTip(3000, "Errore", $"{contact.FullName} non salvato in " +
+                            (egwId == null && tcId == null ? "EGW e 3CX" : egwId == null ? "EGW" : "3CX"), ToolTipIcon.Error));
                 }
                 catch (Exception ex)
                 {
@@ -435,8 +439,10 @@ public class MainForm : Form
         }
         _statusItem.Text = "Stato: " + text;
         _statusItem.ForeColor = color;
-        // The tooltip mirrors the status so it can be read without opening the menu.
-        _trayIcon.Text = "EGW-3CX Bridge - " + text;
+        // The tooltip mirrors the status so it can be read without opening the menu. It takes at
+        // most 63 characters, so a longer status, such as an error message, is cut.
+        var tip = "EGW-3CX Bridge - " + text;
+        _trayIcon.Text = tip.Length > 63 ? tip.Substring(0, 63) : tip;
     }
 
     private void UpdateSyncStatus(string text)

@@ -82,13 +82,32 @@ public class IncomingCallTests
             {
                 var form = StandIns.OpenForm<NewContactForm>();
                 Assert.NotNull(Balloon("+39024444\nAnna Maria Neri"));
-                form.Invoke(() => form.AcceptButton!.PerformClick());
+                StandIns.Click((Button)form.AcceptButton!);
             });
 
         var created = Assert.Single(egw);
         Assert.Equal(("Anna", "Maria Neri", "+39024444"), (created.FirstName, created.LastName, created.PhoneBusiness));
         Assert.Equal("Anna Maria Neri", Assert.Single(threeCx).FullName);
         Assert.Equal(settings.GetEgwContactUrl(created.Id), Assert.Single(StandIns.OpenedUrls()));
+    }
+
+    [Fact]
+    public async Task SaveRefusedByEgwIsReportedAsNotSavedThere()
+    {
+        using var stands = new StandIns();
+        var settings = stands.Settings();
+
+        var (_, threeCx) = await AfterCall(stands, settings, "Anna Maria Neri (+39024444)", null, null, () => true, () =>
+        {
+            var form = StandIns.OpenForm<NewContactForm>();
+            stands.RestartEgw("cambiata");
+            form.Invoke(() => form.AcceptButton!.PerformClick());
+            StandIns.WaitUntil(() => Balloon("Anna Maria Neri non salvato in EGW") != null);
+            stands.RestartEgw(StandIns.Password);
+        });
+
+        Assert.Single(threeCx);
+        Assert.Empty(StandIns.OpenedUrls());
     }
 
     /// <summary>A balloon showing this text (Mono shows each balloon as a form).</summary>

@@ -18,7 +18,7 @@ public sealed class StandIns : IDisposable
     public const string Password = "segreta";
     public const string Extension = "100";
 
-    private readonly EgwStub _egw;
+    private EgwStub _egw;
     public readonly ThreeCxStub ThreeCx;
     private readonly int _egwPort = FreePort();
     private readonly int _threeCxPort = FreePort();
@@ -44,6 +44,13 @@ public sealed class StandIns : IDisposable
         SyncEnabled = false,
         StartWithWindows = false
     };
+
+    /// <summary>The EGroupware password changed on the server: its stand-in starts again with it.</summary>
+    public void RestartEgw(string password)
+    {
+        _egw.Dispose();
+        _egw = new EgwStub(User, password, _egwPort);
+    }
 
     /// <summary>A file of the program's data folder, where settings, sync state and logs go.</summary>
     public static string DataFile(string name) =>
@@ -165,6 +172,9 @@ public sealed class RunningApp : IDisposable
         ((ContextMenuStrip)typeof(MainForm).GetField("_trayMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form)!).Items;
 
     public string TrayText(int index) => TrayItems[index].Text;
+
+    public string TrayTip =>
+        ((NotifyIcon)typeof(MainForm).GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form)!).Text;
 
     /// <summary>Clicks a tray menu item on the UI thread.</summary>
     public void ClickTray(string text) =>

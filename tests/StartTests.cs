@@ -38,13 +38,28 @@ public class StartTests
     }
 
     [Fact]
+    public void StartFailingWithALongMessageShowsItAndKeepsRunning()
+    {
+        using var stands = new StandIns();
+        var settings = stands.Settings();
+        settings.SyncEnabled = true;
+        settings.SyncIntervalMinutes = 100000; // beyond the sync timer's range
+        settings.ThreeCxUrl = "http://127.0.0.1:1"; // no connection to report over the error
+        using var app = new RunningApp(settings);
+
+        StandIns.WaitUntil(() => app.TrayTip.StartsWith("EGW-3CX Bridge - Errore: "));
+        Assert.False(app.Ended);
+    }
+
+    [Fact]
     public void SaveWritesSettingsWithTheIntervalInRangeAndTheRunValue()
     {
         using var stands = new StandIns();
         var settings = stands.Settings();
         settings.SyncIntervalMinutes = 2000;
         settings.StartWithWindows = true;
-        using var run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+        const string runKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+        Registry.CurrentUser.CreateSubKey(runKey).Dispose();
         using var app = new RunningApp(settings);
 
         app.ClickTray("Impostazioni...");
@@ -53,6 +68,7 @@ public class StartTests
 
         StandIns.WaitUntil(() => File.Exists(SettingsFile));
         Assert.Equal(1440, (int)JObject.Parse(File.ReadAllText(SettingsFile))["SyncIntervalMinutes"]!);
+        using var run = Registry.CurrentUser.OpenSubKey(runKey)!;
         Assert.EndsWith("\" --minimized", (string)run.GetValue("Egw3cxApp")!);
     }
 

@@ -109,7 +109,7 @@ public class AppSettings
     /// </summary>
     public void ApplyStartWithWindows()
     {
-        var key = Registry.CurrentUser.OpenSubKey(
+        using var key = Registry.CurrentUser.OpenSubKey(
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", writable: true);
         // If the Run key cannot be opened, the call does nothing and raises no error.
         if (key == null) return;

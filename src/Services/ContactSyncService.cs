@@ -126,9 +126,11 @@ public class ContactSyncService : IDisposable
                         // Match trovato → aggiorna e mappa
                         if (!string.IsNullOrEmpty(existing.Id))
                         {
-                            await _threecx.UpdateContactAsync(existing.Id, egwContact);
+                            // As for a mapped pair, a refused update is not counted; the pair stays
+                            // mapped, so the next run updates it again.
+                            var ok = await _threecx.UpdateContactAsync(existing.Id, egwContact);
                             _state.IdMap[egwContact.Id] = existing.Id;
-                            report.EgwTo3cx.Updated++;
+                            if (ok) report.EgwTo3cx.Updated++;
                         }
 
                         // Rimuovi dal batch per non ri-matchare
@@ -166,11 +168,11 @@ public class ContactSyncService : IDisposable
                     {
                         if (!string.IsNullOrEmpty(existing.Id))
                         {
-                            await _egw.UpdateContactAsync(existing.Id, threecxContact);
+                            var ok = await _egw.UpdateContactAsync(existing.Id, threecxContact);
                             // The map is keyed by EGW ID, so this replaces any earlier pairing for
                             // that EGW contact.
                             _state.IdMap[existing.Id] = threecxContact.Id;
-                            report.ThreeCxToEgw.Updated++;
+                            if (ok) report.ThreeCxToEgw.Updated++;
                         }
                     }
                     else
