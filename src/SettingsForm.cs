@@ -193,7 +193,7 @@ public class SettingsForm : Form
     {
         // Marshals to the UI thread when called from another thread, because controls may only be
         // changed on the thread that created them.
-        if (InvokeRequired) { Invoke(new Action(() => SetStatus(text, color))); return; }
+        if (InvokeRequired) { Invoke(() => SetStatus(text, color)); return; }
         lblStatus.Text = text;
         lblStatus.ForeColor = color;
     }
