@@ -358,7 +358,7 @@ public class MainForm : Form
         if (contact != null)
         {
             title = $"Chiamata da {contact.FullName}";
-            text = call.CallerNumber ?? "";
+            text = call.CallerNumber;
             if (!string.IsNullOrEmpty(contact.Company))
                 text += $"\n{contact.Company}";
         }
