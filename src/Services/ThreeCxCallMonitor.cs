@@ -53,9 +53,8 @@ public class ThreeCxCallMonitor : IDisposable
             SetConnected(false);
         }
 
-        _pollTask = PollActiveCallsAsync(_cts.Token);
         // Returns as soon as polling is scheduled; the poll task is awaited only in StopAsync.
-        await Task.CompletedTask;
+        _pollTask = PollActiveCallsAsync(_cts.Token);
     }
 
     public async Task StopAsync()
